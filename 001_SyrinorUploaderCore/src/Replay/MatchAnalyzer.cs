@@ -1,0 +1,3 @@
+using Syrinor.Uploader.Core.Storage;
+
+namespace Syrinor.Uploader.Core.Replay;
