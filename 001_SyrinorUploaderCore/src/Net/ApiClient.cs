@@ -16,7 +16,7 @@ public sealed class ApiClient : IDisposable
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
         // This timeout covers the whole request, including streaming the replay body. An upload
-        // slower than 90 s ends as TaskCanceledException, which UploadAsync reports as SoftFail.
+        // slower than 90 s ends as TaskCanceledException, which UploadAsync reports as RetryLater.
         _http.Timeout = TimeSpan.FromSeconds(90);
         _http.DefaultRequestHeaders.UserAgent.ParseAdd($"SYRINORUploader/{BuildInfo.Version}");
         // Without a token, every call is sent unauthenticated. That is what the device-code
@@ -108,8 +108,8 @@ public sealed class ApiClient : IDisposable
         return content;
     }
 
-    /// <summary>映射上传结局：200/201→Accepted，401→AuthLost，403 NO_CONSENT→NoConsent，413/422→Reject，429/5xx/其余→SoftFail。
-    /// 5xx 必须归 SoftFail——归 Reject 会把好文件终局掉。</summary>
+    /// <summary>映射上传结局：200/201→Accepted，401→AuthLost，403 NO_CONSENT→NoConsent，413/422→Rejected，429/5xx/其余→RetryLater。
+    /// 5xx 必须归 RetryLater——归 Rejected 会把好文件终局掉。</summary>
     public static UploadOutcome Classify(
         System.Net.HttpStatusCode status, string body, TimeSpan? retryAfter = null)
     {
@@ -127,17 +127,17 @@ public sealed class ApiClient : IDisposable
         }
         catch (JsonException) { /* 非 JSON 错误体（网关 HTML 等）→ 按状态码定性 */ }
 
-        // A 403 without NO_CONSENT falls through to SoftFail, not Reject. A 429 with no
+        // A 403 without NO_CONSENT falls through to RetryLater, not Rejected. A 429 with no
         // Retry-After header waits one hour.
         return (int)status switch
         {
             200 or 201 => new UploadOutcome(UploadVerdict.Accepted, id),
             401 => new UploadOutcome(UploadVerdict.AuthLost, Detail: error),
             403 when code == "NO_CONSENT" => new UploadOutcome(UploadVerdict.NoConsent, Detail: error),
-            413 or 422 => new UploadOutcome(UploadVerdict.Reject, Detail: code ?? error),
-            429 => new UploadOutcome(UploadVerdict.SoftFail, Detail: "rate limited", RetryAfter: retryAfter ?? TimeSpan.FromHours(1)),
-            >= 500 => new UploadOutcome(UploadVerdict.SoftFail, Detail: $"server error {(int)status}"),
-            _ => new UploadOutcome(UploadVerdict.SoftFail, Detail: code ?? error ?? $"HTTP {(int)status}"),
+            413 or 422 => new UploadOutcome(UploadVerdict.Rejected, Detail: code ?? error),
+            429 => new UploadOutcome(UploadVerdict.RetryLater, Detail: "rate limited", RetryAfter: retryAfter ?? TimeSpan.FromHours(1)),
+            >= 500 => new UploadOutcome(UploadVerdict.RetryLater, Detail: $"server error {(int)status}"),
+            _ => new UploadOutcome(UploadVerdict.RetryLater, Detail: code ?? error ?? $"HTTP {(int)status}"),
         };
     }
 
@@ -147,7 +147,7 @@ public sealed class ApiClient : IDisposable
         try
         {
             // 共享读、写、删除：不阻拦其他进程同时访问源文件。
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
             using var form = new MultipartFormDataContent();
             // The part filename is fixed, whatever the local file is called.
@@ -162,7 +162,7 @@ public sealed class ApiClient : IDisposable
             return Classify(res.StatusCode, body, res.Headers.RetryAfter?.Delta);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException && !ct.IsCancellationRequested)
-        { return new UploadOutcome(UploadVerdict.SoftFail, Detail: ex.Message); }
+        { return new UploadOutcome(UploadVerdict.RetryLater, Detail: ex.Message); }
     }
 
     public void Dispose() => _http.Dispose();

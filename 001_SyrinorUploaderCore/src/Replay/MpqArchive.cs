@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 
 using ICSharpCode.SharpZipLib.BZip2;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 namespace Syrinor.Uploader.Core.Replay;
 
@@ -194,7 +195,7 @@ public sealed class MpqArchive
 			switch (type)
 			{
 				case 2: // zlib
-					using (var z = new ZLibStream(source, CompressionMode.Decompress))
+					using (var z = new InflaterInputStream(source))
 						CopyBounded(z, sink, expected);
 					break;
 				case 16: // bzip2

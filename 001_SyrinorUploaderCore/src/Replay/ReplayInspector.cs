@@ -27,8 +27,8 @@ public static partial class ReplayInspector
 {
 	private const string TrackerFile = "replay.tracker.events";
 
-	[GeneratedRegex("SYRINOR_(Ban|Pick)_[A-Za-z0-9]+", RegexOptions.CultureInvariant)]
-	private static partial Regex UpgradeName();
+	private static readonly Regex UpgradeNameRegex = new("SYRINOR_(Ban|Pick)_[A-Za-z0-9]+", RegexOptions.CultureInvariant);
+	private static Regex UpgradeName() => UpgradeNameRegex;
 
 	public static InspectResult Inspect(string path)
 	{

@@ -385,7 +385,7 @@ public sealed class UploadService : IDisposable
             case UploadVerdict.Accepted:
                 _ledger.Set(key, new LedgerEntry { State = EntryState.Uploaded, Sha256 = sha, UploadId = outcome.UploadId });
                 _log.Info($"uploaded {name} -> #{outcome.UploadId}");
-                Activity?.Invoke(new UploadEvent(name, $"업로드 완료 (#{outcome.UploadId})", Ok: true));
+                Activity?.Invoke(new UploadEvent(name, $"업로드 완료 (#{outcome.UploadId})", Success: true));
                 // 연결이나 동의를 기다리던 상태였다면 다시 계산한다.
                 if (State is ServiceState.NotLinked or ServiceState.NeedsRelink or ServiceState.NeedsConsent)
                     SetState(ComputeState(hasFolders: true));
@@ -393,7 +393,7 @@ public sealed class UploadService : IDisposable
             case UploadVerdict.Rejected:
                 _ledger.Set(key, new LedgerEntry { State = EntryState.Rejected, Sha256 = sha, Reason = outcome.Detail });
                 _log.Warn($"rejected {name}: {outcome.Detail}");
-                Activity?.Invoke(new UploadEvent(name, "서버가 거부함: " + outcome.Detail, Ok: false));
+                Activity?.Invoke(new UploadEvent(name, "서버가 거부함: " + outcome.Detail, Success: false));
                 break;
             case UploadVerdict.AuthLost:
                 _tokens.Clear();
@@ -416,7 +416,7 @@ public sealed class UploadService : IDisposable
                     _ledger.Set(key, new LedgerEntry { State = EntryState.Rejected, Sha256 = sha,
                         Reason = $"gave up after {nextAttempts} tries: {outcome.Detail}", Attempts = nextAttempts });
                     _log.Warn($"giving up on {name}: {outcome.Detail}");
-                    Activity?.Invoke(new UploadEvent(name, "업로드 실패(재시도 한도): " + outcome.Detail, Ok: false));
+                    Activity?.Invoke(new UploadEvent(name, "업로드 실패(재시도 한도): " + outcome.Detail, Success: false));
                     break;
                 }
 
@@ -486,7 +486,7 @@ public sealed class UploadService : IDisposable
 
     private static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
             FileShare.Read | FileShare.Write | FileShare.Delete);
         byte[] hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexStringLower(hash);
