@@ -230,10 +230,10 @@ internal sealed class SettingsForm : Form
     private async Task LoadAsync()
     {
         ConsentCheck? c;
-        // Any exception becomes a ServerError result, so the user sees the "could not reach the
+        // Any exception becomes an Unavailable result, so the user sees the "could not reach the
         // server" message instead of an unhandled fault.
         try { c = await _svc.GetConsentAsync(); }
-        catch (Exception) { c = new ConsentCheck(ConsentKind.ServerError, false, false, false); }
+        catch (Exception) { c = new ConsentCheck(ConsentKind.Unavailable, false, false, false); }
         // This is checked after the await because the window may have been closed while the
         // request was in flight.
         if (IsDisposed) return;
@@ -246,7 +246,7 @@ internal sealed class SettingsForm : Form
                 EnableConsent(true);
                 _status.Text = "";
                 break;
-            case ConsentKind.Unlinked:
+            case ConsentKind.AuthLost:
                 _status.Text = Loc.T("연결이 해제되었습니다. 트레이 메뉴에서 다시 연결하세요.", "The link was removed. Link again from the tray menu.");
                 break;
             default:
@@ -308,9 +308,9 @@ internal sealed class SettingsForm : Form
             _status.Text = Loc.T("저장하지 못했습니다. ", "Could not save. ") + _status.Text;
         }
         // The switches are enabled again unless the server reported the device as unlinked. A null
-        // result (an exception) still enables them, because its Kind is not Unlinked. Note that
+        // result (an exception) still enables them, because its Kind is not AuthLost. Note that
         // LoadAsync only enables them on Ok.
-        EnableConsent(saved?.Kind != ConsentKind.Unlinked);
+        EnableConsent(saved?.Kind != ConsentKind.AuthLost);
     }
 
     private Panel FoldersPage()
@@ -373,7 +373,6 @@ internal sealed class SettingsForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = Loc.T("리플레이가 저장되는 폴더를 고르세요.", "Pick the folder where replays are saved."),
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false
         };
         if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -381,7 +380,7 @@ internal sealed class SettingsForm : Form
         _folderMsg.Text = _svc.AddFolder(dialog.SelectedPath) switch
         {
             AddFolderResult.Added => Loc.T("추가되었습니다. 지금부터 이 폴더를 감시합니다.", "Added. This folder is watched from now on."),
-            AddFolderResult.Duplicate => Loc.T("이미 감시 중인 폴더입니다.", "Already watched."),
+            AddFolderResult.AlreadyWatched => Loc.T("이미 감시 중인 폴더입니다.", "Already watched."),
             _ => Loc.T("리플레이 폴더를 찾지 못했습니다. 다른 폴더를 골라 보세요.", "No replay folder found there. Try another folder.")
         };
         RefreshFolders();
