@@ -143,7 +143,7 @@ sealed class TrayContext : ApplicationContext
         _restart.Visible = _updater.ReadyVersion is not null;
         // Windows refuses a tooltip over 63 characters.
         var tip = "SYRINOR Uploader — " + status;
-        _icon.Text = tip.Length > 63 ? tip[..63] : tip;
+        _icon.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;
     }
 
     void Quit()
