@@ -18,13 +18,13 @@ sealed class TrayContext : ApplicationContext
     readonly AppUpdater _updater;
     readonly NotifyIcon _icon;
     /// <summary>
-    /// Service and updater events come on other threads; this handle carries them to the UI thread.
+    /// Service and updater events come on other threads; this control, whose handle is made at once
+    /// on the UI thread, carries them there.
     /// </summary>
     readonly Control _ui = new();
     readonly ToolStripMenuItem _status = new() { Enabled = false };
     readonly ToolStripMenuItem _link, _unlink, _restart;
     SettingsForm? _settings;
-    bool _linking;
     string? _displayName;
 
     public TrayContext(bool firstRun)
@@ -71,25 +71,19 @@ sealed class TrayContext : ApplicationContext
 
     void ShowLink()
     {
-        if (_linking) return;
-        _linking = true;
-        try
-        {
-            using var form = new LinkForm(_svc.Settings, _home);
+        using (var form = new LinkForm(_svc.Settings, _home))
             if (form.ShowDialog() == DialogResult.OK && form.Result is { Success: true })
             {
                 _svc.Note("account linked");
                 _svc.OnLinked();
                 _ = LoadDisplayNameAsync();
             }
-        }
-        finally { _linking = false; }
         RefreshMenu();
     }
 
     void ShowSettings()
     {
-        if (_settings is { IsDisposed: false })
+        if (_settings is not null)
         {
             _settings.Activate();
             return;
