@@ -73,7 +73,6 @@ sealed class LoopbackServer : IDisposable
 {
     readonly HttpListener _listener = new();
     public string Url { get; }
-    public List<string> Paths { get; } = [];
 
     public LoopbackServer(Func<string, string, (int Status, string Body)> answer)
     {
@@ -91,7 +90,6 @@ sealed class LoopbackServer : IDisposable
                 try { ctx = await _listener.GetContextAsync(); }
                 catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
                 var body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                lock (Paths) Paths.Add(ctx.Request.Url!.AbsolutePath);
                 var (status, text) = answer(ctx.Request.Url.AbsolutePath, body);
                 var bytes = Encoding.UTF8.GetBytes(text);
                 ctx.Response.StatusCode = status;

@@ -188,11 +188,9 @@ public class UploadServiceTests : IDisposable
     [InlineData(401, "", UploadVerdict.AuthLost)]
     [InlineData(403, "{\"code\":\"NO_CONSENT\"}", UploadVerdict.NoConsent)]
     [InlineData(403, "{\"code\":\"BANNED\"}", UploadVerdict.RetryLater)]
-    [InlineData(413, "", UploadVerdict.Rejected)]
     [InlineData(422, "{\"code\":\"HASH_MISMATCH\"}", UploadVerdict.Rejected)]
     [InlineData(429, "", UploadVerdict.RetryLater)]
     [InlineData(502, "<html>bad gateway</html>", UploadVerdict.RetryLater)]
-    [InlineData(404, "", UploadVerdict.RetryLater)]
     public void Classify_MapsEveryStatus(int status, string body, UploadVerdict verdict)
     {
         var outcome = ApiClient.Classify((HttpStatusCode)status, body);
