@@ -34,7 +34,7 @@ sealed class TrayContext : ApplicationContext
         _updater = new AppUpdater(_svc.Settings.EffectiveUpdateUrl, _svc.Note);
 
         _link = new ToolStripMenuItem(Loc.T("계정 연결", "Link account"), null, (_, _) => ShowLink());
-        _unlink = new ToolStripMenuItem(Loc.T("연결 해제", "Unlink"), null, (_, _) => { _svc.Unlink(); _displayName = null; RefreshMenu(); });
+        _unlink = new ToolStripMenuItem(Loc.T("연결 해제", "Unlink"), null, (_, _) => { _svc.Unlink(); RefreshMenu(); });
         _restart = new ToolStripMenuItem(Loc.T("다시 시작하여 업데이트", "Restart to update"), null, (_, _) => _updater.ApplyAndRestart());
         var menu = new ContextMenuStrip();
         menu.Items.AddRange([_status, new ToolStripSeparator(), _link, _unlink,
@@ -89,7 +89,7 @@ sealed class TrayContext : ApplicationContext
             return;
         }
         _settings = new SettingsForm(_svc, UpdateStatus(_updater));
-        _settings.FormClosed += (_, _) => { _settings = null; RefreshMenu(); };
+        _settings.FormClosed += (_, _) => _settings = null;
         _settings.Show();
     }
 
