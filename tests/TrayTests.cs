@@ -35,7 +35,7 @@ public class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Tray_Starts_ShowsItselfToASecondLaunch_AndUnlinks()
+    public void Tray_Starts_ShowsItselfToASecondLaunch_Unlinks_AndCountsPendingWhenOpened()
     {
         using var server = new LoopbackServer((path, _) => path == "/api/me"
             ? (200, "{\"displayName\":\"Raynor\",\"consent\":{\"c1\":true,\"c2\":false,\"c3\":false}}")
@@ -53,13 +53,24 @@ public class TrayTests : IDisposable
 
         tray.ShowFromAnotherLaunch();
         PumpUntil(() => Application.OpenForms.OfType<SettingsForm>().Any());
-        All<SyrinorSwitch>(Application.OpenForms.OfType<SettingsForm>().Single()).Last().Checked = true;
+        var pause = All<SyrinorSwitch>(Application.OpenForms.OfType<SettingsForm>().Single()).Last();
+        pause.Checked = true;
         PumpUntil(() => menu[0].Text == "Paused · Raynor");
+        pause.Checked = false;
 
         Item("Unlink").PerformClick();
         Assert.Equal("Account not linked", menu[0].Text);
         Assert.Equal((true, false), (Item("Link account").Available, Item("Unlink").Available));
         Assert.Null(new TokenStore(_t.Home).Load());
+
+        // A replay that waits for a link changes no state: the count shows when the icon is pressed.
+        File.WriteAllBytes(Path.Combine(_t.Multiplayer(), "new.SC2Replay"), Mpq.Replay(ReplayTests.Events("SYRINOR_Ban_Marine")));
+        var mouseDown = typeof(NotifyIcon).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        PumpUntil(() =>
+        {
+            mouseDown.Invoke(icon, [new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)]);
+            return menu[0].Text == "Account not linked · 1 pending";
+        });
         Item("Quit").PerformClick();
         Assert.Contains("started; folders: " + _t.Multiplayer(), File.ReadAllText(_t.Home.LogFile));
     }

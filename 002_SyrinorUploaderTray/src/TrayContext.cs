@@ -43,6 +43,9 @@ sealed class TrayContext : ApplicationContext
             new ToolStripMenuItem(Loc.T("종료", "Quit"), null, (_, _) => Quit())]);
         _icon = new NotifyIcon { Icon = SystemIcons.Application, ContextMenuStrip = menu, Visible = true };
         _icon.DoubleClick += (_, _) => ShowMain();
+        // A file that turns pending changes no state; the menu reads the count as it opens (under Mono
+        // the icon's MouseDown comes before the menu is sized, its Opening event after).
+        _icon.MouseDown += (_, _) => RefreshMenu();
 
         _svc.StateChanged += () => OnUi(RefreshMenu);
         _svc.Activity += e => OnUi(() =>
