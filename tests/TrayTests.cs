@@ -64,7 +64,7 @@ public class TrayTests : IDisposable
         Assert.Null(new TokenStore(_t.Home).Load());
 
         // A replay that waits for a link changes no state: the count shows when the icon is pressed.
-        File.WriteAllBytes(Path.Combine(_t.Multiplayer(), "new.SC2Replay"), Mpq.Replay(ReplayTests.Events("SYRINOR_Ban_Marine")));
+        File.WriteAllBytes(Path.Combine(_t.Multiplayer(), "new.SC2Replay"), UploadServiceTests.SyrinorReplay);
         var mouseDown = typeof(NotifyIcon).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
         PumpUntil(() =>
         {

@@ -8,7 +8,7 @@ namespace Syrinor.Uploader.Tests;
 
 public class UploadServiceTests : IDisposable
 {
-    static readonly byte[] SyrinorReplay = Mpq.Replay(ReplayTests.Events("SYRINOR_Ban_Marine SYRINOR_Pick_Zealot"));
+    internal static readonly byte[] SyrinorReplay = Mpq.Replay(ReplayTests.Events("SYRINOR_Ban_Marine SYRINOR_Pick_Zealot"));
 
     readonly TestHome _t = new(linked: true);
     bool _c1 = true;
