@@ -21,6 +21,7 @@ public class LinkingTests : IDisposable
         {
             "/api/auth/device-code" => (200, CodeJson),
             _ when replies.Peek().StartsWith("{\"access_token\"") => (200, replies.Dequeue()),
+            _ when replies.Peek().StartsWith("<") => (502, replies.Dequeue()),
             _ => (400, $"{{\"error\":\"{replies.Dequeue()}\"}}"),
         });
         var settings = new Settings { ServerUrl = server.Url };
@@ -32,14 +33,14 @@ public class LinkingTests : IDisposable
     }
 
     [Fact]
-    public async Task PendingThenSlowDown_ThenTheTokenIsSaved()
+    public async Task PendingGatewayPageThenSlowDown_ThenTheTokenIsSaved()
     {
         var before = DateTime.UtcNow;
 
-        var (result, _) = await Link("authorization_pending", "slow_down", "{\"access_token\":\"tok-9\"}");
+        var (result, _) = await Link("authorization_pending", "<html>bad gateway</html>", "slow_down", "{\"access_token\":\"tok-9\"}");
 
         Assert.True(result.Success);
-        Assert.Equal([2, 2, 7], _waits.Select(w => w.TotalSeconds));
+        Assert.Equal([2, 2, 2, 7], _waits.Select(w => w.TotalSeconds));
         Assert.Equal("tok-9", new TokenStore(_t.Home).Load());
         Assert.True(Settings.Load(_t.Home).WatchSinceUtc >= before);
     }

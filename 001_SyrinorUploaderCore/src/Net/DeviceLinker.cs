@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Text.Json;
 using Syrinor.Uploader.Core.Storage;
 
 namespace Syrinor.Uploader.Core.Net;
@@ -65,7 +66,8 @@ public static class DeviceLinker
                         break;
                 }
             }
-            catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
+            // A reply that is not JSON (an empty body or a gateway's error page) is a passing fault too.
+            catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException) && !ct.IsCancellationRequested)
             { /* 일시 장애 — 만료까지 계속 폴링 */ }
         }
         // Reaching the deadline gives the same message as a server-reported expiry.
