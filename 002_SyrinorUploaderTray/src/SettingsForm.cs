@@ -19,6 +19,7 @@ internal sealed class SettingsForm : Form
     private readonly SyrinorSwitch _c1 = new(), _c2 = new(), _c3 = new(), _private = new();
     private readonly Label _status = UiTheme.Label("", 9f, color: UiTheme.Muted);
     private bool _loading = true;
+    private ConsentCheck? _shown;
 
     private readonly ListBox _auto = new() { Height = 64, Width = 500, Enabled = false, HorizontalScrollbar = true };
     private readonly ListBox _extra = new() { Height = 88, Width = 500, HorizontalScrollbar = true };
@@ -203,7 +204,11 @@ internal sealed class SettingsForm : Form
         var band = new Panel { BackColor = UiTheme.Surface, Height = 58, Padding = new Padding(16, 12, 16, 12) };
         band.Paint += (_, e) => ControlPaint.DrawBorder(e.Graphics, band.ClientRectangle, UiTheme.Line, ButtonBorderStyle.Solid);
         var marker = new Panel { Size = new Size(10, 10), Location = new Point(17, 20), BackColor = UiTheme.Good };
-        marker.Paint += (_, e) => e.Graphics.FillEllipse(new SolidBrush(UiTheme.Good), 0, 0, 10, 10);
+        marker.Paint += (_, e) =>
+        {
+            using var brush = new SolidBrush(UiTheme.Good);
+            e.Graphics.FillEllipse(brush, 0, 0, 10, 10);
+        };
         var text = UiTheme.Label(Loc.T("리플레이 감시 상태와 공유 범위를 관리합니다", "Manage replay watching and sharing"), 10f, color: UiTheme.Text, bold: true);
         text.Location = new Point(38, 15);
         band.Controls.AddRange([marker, text]);
@@ -261,6 +266,7 @@ internal sealed class SettingsForm : Form
         // raises CheckedChanged. It starts as true in the field initializer, so nothing saves
         // before the first load.
         _loading = true;
+        _shown = c;
         _c1.Checked = c.C1;
         _c2.Checked = c.C2;
         _c3.Checked = c.C3;
@@ -300,9 +306,11 @@ internal sealed class SettingsForm : Form
         }
         else
         {
-            // On failure the switches are reloaded from the server, so they do not keep showing a
-            // value that was not saved. LoadAsync sets _status.Text, and the next line puts the
-            // failure prefix in front of that message.
+            // On failure the switches go back to the values last read or saved, then are reloaded
+            // from the server, so they do not keep showing a value that was not saved, even when the
+            // reload fails too. LoadAsync sets _status.Text, and the next line puts the failure
+            // prefix in front of that message.
+            Set(_shown!);
             try { await LoadAsync(); }
             catch (Exception) { }
             _status.Text = Loc.T("저장하지 못했습니다. ", "Could not save. ") + _status.Text;
