@@ -114,6 +114,7 @@ public class TrayTests : IDisposable
     [Fact]
     public void ProgramPage_StartsWithWindows_AndPausesUploading()
     {
+        _t.Multiplayer();
         using var svc = new UploadService(_t.Home);
         using var form = new SettingsForm(svc, "");
         var switches = All<SyrinorSwitch>(form).ToList();

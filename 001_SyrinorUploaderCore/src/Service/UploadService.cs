@@ -150,7 +150,7 @@ public sealed class UploadService : IDisposable
     {
         Settings.Paused = paused;
         Settings.Save(_home);
-        SetState(ComputeState(hasFolders: true));
+        SetState(ComputeState(hasFolders: ReplayFolders.Discover(Settings.ExtraReplayFolders).Count > 0));
         if (!paused) _watcher?.Rescan();
     }
 
