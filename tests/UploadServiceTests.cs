@@ -90,7 +90,7 @@ public class UploadServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task ConsentC1Off_ReplayWaits_AndStateSaysNeedsConsent()
+    public async Task ConsentC1Off_ReplayWaits_AndStateSaysNeedsConsent_UntilC1IsOn()
     {
         _c1 = false;
         var path = _t.Write("game.SC2Replay", SyrinorReplay);
@@ -102,6 +102,9 @@ public class UploadServiceTests : IDisposable
         Assert.Equal(ServiceState.NeedsConsent, svc.State);
         Assert.Equal(1, svc.PendingCount);
         AssertSoon(Entry(path)!.NextTryUtc, 600);
+        _c1 = true;
+        await svc.GetConsentAsync();
+        Assert.Null(Entry(path)!.NextTryUtc);
     }
 
     [Fact]
@@ -137,7 +140,7 @@ public class UploadServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task RateLimit_KeepsRetryAfter_AndNeverGivesUp()
+    public async Task RateLimit_KeepsRetryAfter_EvenWhenConsentIsRead_AndNeverGivesUp()
     {
         _upload = () =>
         {
@@ -150,6 +153,7 @@ public class UploadServiceTests : IDisposable
         using var svc = Service();
 
         await svc.ProcessAsync(path, default);
+        await svc.GetConsentAsync();
 
         Assert.Equal(EntryState.Pending, Entry(path)!.State);
         AssertSoon(Entry(path)!.NextTryUtc, 300);

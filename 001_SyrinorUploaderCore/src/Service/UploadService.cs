@@ -218,10 +218,11 @@ public sealed class UploadService : IDisposable
     {
         if (c1)
         {
-            // Granting consent leaves every state other than NeedsConsent as it is. Pending
-            // entries are woken so they retry now rather than after their 10-minute wait.
+            // Granting consent leaves every state other than NeedsConsent as it is. Entries waiting
+            // for consent are woken so they retry now rather than after their 10-minute wait; the
+            // others keep their backoff or Retry-After.
             if (State == ServiceState.NeedsConsent) SetState(ComputeState(hasFolders: true));
-            _ledger.WakePending();
+            _ledger.WakePending("no consent");
             EnqueueDuePending();
         }
         else if (State == ServiceState.Watching)

@@ -72,12 +72,12 @@ public sealed class Ledger
          return _entries.Count(e => e.Value.State == EntryState.Pending);
    }
 
-   /// <summary>"Retry now": make every pending entry due immediately.</summary>
-   public void WakePending()
+   /// <summary>"Retry now": make every pending entry, or those waiting for the given reason, due immediately.</summary>
+   public void WakePending(string? reason = null)
    {
       lock (_gate)
       {
-         foreach (var v in _entries.Values.Where(v => v.State == EntryState.Pending))
+         foreach (var v in _entries.Values.Where(v => v.State == EntryState.Pending && (reason is null || v.Reason == reason)))
             v.NextTryUtc = null;
          JsonFile.Write(_home.LedgerFile, _entries);
       }
